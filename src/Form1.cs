@@ -56,7 +56,8 @@ namespace HWLiveMonitor
 
             _updateTimer = new System.Windows.Forms.Timer { Interval = Properties.Settings.Default.RefreshInterval };
             _updateTimer.Tick += async (s, e) => await UpdateData();
-            _updateTimer.Start();
+            // Without a stored address the timer waits for the scan, so no tick overwrites its status.
+            if (!string.IsNullOrEmpty(Properties.Settings.Default.IpAddress)) _updateTimer.Start();
             // Controleer bij opstarten of we een IP hebben
             this.Load += async (s, e) => await InitializeApp();
         }
@@ -107,6 +108,7 @@ namespace HWLiveMonitor
                 if (!string.IsNullOrEmpty(input)) {
                     Properties.Settings.Default.IpAddress = input;
                     Properties.Settings.Default.Save(); // Opslaan op schijf
+                    _updateTimer.Start();
                 }
             };
 
@@ -174,10 +176,16 @@ namespace HWLiveMonitor
             autoScanItem.Click += async (s, e) =>
             {
                 _updateTimer.Stop(); // Stop tijdelijk de gewone updates
-                // Cleared only in memory, not saved, so a scan that finds nothing does not by
-                // itself overwrite the stored value.
+                // Cleared only in memory, not saved. A scan that finds nothing puts the old address
+                // back and resumes the updates.
+                string oudIP = Properties.Settings.Default.IpAddress;
                 Properties.Settings.Default.IpAddress = ""; // Wis het oude IP
                 await InitializeApp();                     // Start de scan opnieuw
+                if (string.IsNullOrEmpty(Properties.Settings.Default.IpAddress) && !string.IsNullOrEmpty(oudIP))
+                {
+                    Properties.Settings.Default.IpAddress = oudIP;
+                    _updateTimer.Start();
+                }
             };
             settingsMenu.DropDownItems.Add(autoScanItem);
 

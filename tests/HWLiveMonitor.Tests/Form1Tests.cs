@@ -136,13 +136,16 @@ namespace HWLiveMonitor.Tests
             Settings.Default.Reload();
             Assert.Equal(MeterUrl, Settings.Default.IpAddress);
 
+            // A scan from the menu that finds nothing keeps the old address and resumes the updates.
             WriteReading(1000, meter: false);
-            Settings.Default.IpAddress = "";
+            var timer = Field<System.Windows.Forms.Timer>("_updateTimer");
             string caption = null;
             OnDialog(d => { caption = d.Text; d.Close(); });
-            Run("InitializeApp");
+            Item("Netwerk scannen naar meter...").PerformClick();
+            for (var end = DateTime.Now.AddMinutes(2); !timer.Enabled && DateTime.Now < end; Thread.Sleep(5)) Application.DoEvents();
             Assert.Equal("EvneVia - Scan", caption);
             Assert.Equal("Geen apparaat gevonden", Field<Label>("_lblStatus").Text);
+            Assert.Equal((MeterUrl, true), (Settings.Default.IpAddress, timer.Enabled));
         }
 
         [Fact]
