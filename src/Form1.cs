@@ -56,8 +56,6 @@ namespace HWLiveMonitor
 
             _updateTimer = new System.Windows.Forms.Timer { Interval = Properties.Settings.Default.RefreshInterval };
             _updateTimer.Tick += async (s, e) => await UpdateData();
-            // Without a stored address the timer waits for the scan, so no tick overwrites its status.
-            if (!string.IsNullOrEmpty(Properties.Settings.Default.IpAddress)) _updateTimer.Start();
             // Controleer bij opstarten of we een IP hebben
             this.Load += async (s, e) => await InitializeApp();
         }
