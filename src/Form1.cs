@@ -441,14 +441,14 @@ namespace HWLiveMonitor
                         }
                         // Difference since start in m³, as the meter reports it. Example: start
                         // 1234.500, now 1234.800 after 1.5 h gives 0.300 m³ and 0.200 m³/u.
-                        double totalLiters = currentGas - _gasStartStand;
+                        double totalM3 = currentGas - _gasStartStand;
                         double hoursElapsed = (DateTime.Now - _startTime).TotalHours;
                         // Skipped at zero elapsed time to avoid dividing by zero. Also skipped
                         // while no gas has been used yet.
-                        if (hoursElapsed > 0 && totalLiters > 0)
+                        if (hoursElapsed > 0 && totalM3 > 0)
                         {
-                            double avgLph = totalLiters / hoursElapsed;
-                            _lblGas.Text = $"Gas: {totalLiters:F3}m³ ({hoursElapsed:F1}u) | Gem: {avgLph:F3}m³/u";
+                            double avgM3PerHour = totalM3 / hoursElapsed;
+                            _lblGas.Text = $"Gas: {totalM3:F3}m³ ({hoursElapsed:F1}u) | Gem: {avgM3PerHour:F3}m³/u";
                         }
                         else
                         {
