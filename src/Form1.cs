@@ -359,7 +359,7 @@ namespace HWLiveMonitor
                     var root = doc.RootElement;
 
                     // 1. WERKELIJK ACTUEEL VERMOGEN
-                    int totWerkelijk = doc.RootElement.GetProperty("active_power_w").GetInt32();
+                    int totWerkelijk = root.GetProperty("active_power_w").GetInt32();
 
                     // 2. CHART & STATUS LOGICA
                     DateTime now = DateTime.Now;
